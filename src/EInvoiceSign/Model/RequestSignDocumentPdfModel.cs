@@ -1,0 +1,9 @@
+namespace renviNex.EInvoiceSign.Model
+{
+    public class RequestSignDocumentPdfModel : AccessApiInfo
+    {
+        public string DocumentId { get; set; }
+        public bool IsSeller { get; set; }
+
+    }
+}

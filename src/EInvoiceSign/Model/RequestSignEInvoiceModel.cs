@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace renviNex.EInvoiceSign.Model
+{
+    public class RequestSignEInvoiceModel : AccessApiInfo
+    {
+        public IList<string> EInvoiceIds { get; set; }
+    }
+}

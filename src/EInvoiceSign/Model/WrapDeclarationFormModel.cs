@@ -1,0 +1,6 @@
+namespace renviNex.EInvoiceSign.Model
+{
+    public class WrapDeclarationFormModel : WrapEntityModel
+    {
+    }
+}
