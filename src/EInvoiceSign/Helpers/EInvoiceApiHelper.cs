@@ -10,7 +10,7 @@ using System.Threading.Tasks;
 
 namespace renviNex.EInvoiceSign.Helpers
 {
-    public class EInvoiceApiHelper
+    public static class EInvoiceApiHelper
     {
         #region Get Entity and Wrap Entity
 
@@ -152,7 +152,7 @@ namespace renviNex.EInvoiceSign.Helpers
         public static async Task<QueuedEInvoiceResult> GetQueuedEInvoice(string apiUrl, RequestAccessApi model, string accessToken)
         {
             var json = JsonConvert.SerializeObject(model);
-            var response = await GetRestResponse(apiUrl, json, accessToken);
+            var response = await GetRestResponse(apiUrl, json, accessToken).ConfigureAwait(false);
 
             if (response.StatusCode == HttpStatusCode.OK)
             {
@@ -165,7 +165,7 @@ namespace renviNex.EInvoiceSign.Helpers
         public static async Task<bool> SynceQueuedEInvoice(string apiUrl, SignEInvoiceModel model, string accessToken)
         {
             var json = JsonConvert.SerializeObject(model);
-            var response = await GetRestResponse(apiUrl, json, accessToken);
+            var response = await GetRestResponse(apiUrl, json, accessToken).ConfigureAwait(false);
 
             return response.StatusCode == HttpStatusCode.OK;
         }
@@ -179,7 +179,7 @@ namespace renviNex.EInvoiceSign.Helpers
             var xml = XmlHelper.ConvertToBase64String(XmlHelper.Serialize(clientApi));
 
             var json = JsonConvert.SerializeObject(new { Data = xml });
-            var response = await GetRestResponse(apiUrl, json, null);
+            var response = await GetRestResponse(apiUrl, json, null).ConfigureAwait(false);
 
             if (response.StatusCode == HttpStatusCode.OK)
             {
@@ -203,11 +203,11 @@ namespace renviNex.EInvoiceSign.Helpers
                 request.AddHeader("Authorization", "Bearer " + token);
             }
 
-            var response = await client.ExecuteAsync(request);
+            var response = await client.ExecuteAsync(request).ConfigureAwait(false);
             return response;
         }
 
-        public static T StringToObject<T>(string base64String)
+        public static T StringToObject<T>(this string base64String)
         {
             var bytes = Convert.FromBase64String(base64String);
 

@@ -99,7 +99,7 @@ namespace renviNex.EInvoiceSign.Helpers
             return node;
         }
 
-        public static string ExecSignRawXml(RSA Key, X509Certificate MSCert, string rawXml, string signPathNode, string signDataId = "SigningData")
+        public static string ExecSignRawXml(RSA Key, X509Certificate MSCert, string rawXml, string signPathNode = null, string signDataId = "SigningData")
         {
             var document = new XmlDocument { PreserveWhitespace = false };
             document.LoadXml(rawXml);

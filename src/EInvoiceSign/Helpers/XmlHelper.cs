@@ -63,7 +63,7 @@ namespace renviNex.EInvoiceSign.Helpers
             return model;
         }
 
-        public static string ConvertToBase64String(string xml)
+        public static string ConvertToBase64String(this string xml)
         {
             var data = Encoding.UTF8.GetBytes(xml);
             return System.Convert.ToBase64String(data);
