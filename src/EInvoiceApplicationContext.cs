@@ -52,6 +52,7 @@ namespace renviNex
             try
             {
                 StopSignalR();
+                _trayIcon.Visible = false;
                 Application.Restart();
             }
             catch
