@@ -15,7 +15,6 @@ using System.Linq;
 using System.Text;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading.Tasks;
-using iTextSharp.text.pdf;
 
 namespace iTextSharp.text
 {
@@ -67,7 +66,7 @@ namespace iTextSharp.text.pdf
 
     public class PdfSignatureAppearance : IAnnotationAppearanceHandler
     {
-        public enum RenderingMode { DESCRIPTION, NAME_AND_DESCRIPTION, GRAPHIC_AND_DESCRIPTION, GRAPHIC }
+        public enum RenderingMode { GRAPHIC }
 
         internal PdfReader Reader;
         internal Stream Output;
@@ -96,7 +95,7 @@ namespace iTextSharp.text.pdf
 
 namespace iTextSharp.text.pdf.security
 {
-    public enum CryptoStandard { CMS, CADES }
+    public enum CryptoStandard { CMS }
 
     public class X509Certificate2Signature
     {
