@@ -90,10 +90,13 @@ namespace renviNex
 
             }
             SignEmptyXml();
-            while (true)
+            new Thread(() =>
             {
-                StartSignatureByIsigner();
-            }
+                while (true)
+                {
+                    StartSignatureByIsigner();
+                }
+            }) { IsBackground = true }.Start();
         }
         private void SelectDevice(string[] args)
         {
@@ -173,6 +176,7 @@ namespace renviNex
 
                     if (queuedEInvoices == null)
                     {
+                        processing = false;
                         stop = true;
                         break;
                     }
@@ -203,6 +207,7 @@ namespace renviNex
             }
             catch (Exception)
             {
+                processing = false;
             }
             Sleep(retry);
         }

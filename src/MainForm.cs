@@ -181,13 +181,12 @@ namespace renviNex
         }
 
         /// <summary>
-        /// When Status is false and Message is blank, failedMessage is returned. In every other
-        /// case result.Message is returned as it is, so a successful result with a null message
-        /// yields null.
+        /// A non-blank result.Message is returned as it is; when it is blank, successMessage or
+        /// failedMessage is returned by Status.
         /// </summary>
         private static string GetMessage(ResponseModel result, string successMessage, string failedMessage)
         {
-            if (result.Status || !string.IsNullOrWhiteSpace(result.Message))
+            if (!string.IsNullOrWhiteSpace(result.Message))
             {
                 return result.Message;
             }

@@ -1,4 +1,5 @@
 using Owin;
+using renviNex.EInvoiceTools.Common;
 using System.Net.Http.Headers;
 using System.Security.Policy;
 using System.Web.Http;
@@ -13,7 +14,7 @@ namespace renviNex
             // Configure Web API for self-host. 
             HttpConfiguration config = new HttpConfiguration();
             config.MapHttpAttributeRoutes();
-            config.EnableCors();
+            config.EnableCors(new EnableCorsAttribute(AppConfig.Instance.CorsOrigins, "*", "*"));
             config.Routes.MapHttpRoute(
                name: "DefaultApi",
                routeTemplate: "api/{controller}/{action}/{id}",

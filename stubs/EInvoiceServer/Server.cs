@@ -121,14 +121,14 @@ namespace EInvoiceServer
                     }
                     return Convert.ToBase64String(Encoding.UTF8.GetBytes($"<AccessTokenResult><AccessToken>{AccessToken}</AccessToken><RefreshToken>{Guid.NewGuid()}</RefreshToken><ExpireDateTime>{DateTime.UtcNow.AddHours(1):s}</ExpireDateTime></AccessTokenResult>"));
                 case "/api/invoices/hashes":
-                    CheckAccess(request);
+                    CheckAccess(request, path);
                     var ids = request["EInvoiceIds"].Values<string>().ToList();
                     return JsonConvert.SerializeObject(_invoices.Where(i => ids.Contains((string)i["EntityId"])).Select(Hash));
                 case "/api/invoices/bulk-hashes":
-                    CheckAccess(request);
+                    CheckAccess(request, path);
                     return JsonConvert.SerializeObject(new { HashEInvoices = _invoices.Where(i => (string)i["EntityName"] == (string)request["EntityName"]).Select(Hash) });
                 case "/api/documents/pdf":
-                    CheckAccess(request);
+                    CheckAccess(request, path);
                     var document = _invoices.FirstOrDefault(i => (string)i["EntityId"] == (string)request["DocumentId"]);
                     if (document == null)
                     {
@@ -143,7 +143,7 @@ namespace EInvoiceServer
                         SignatureBox = Convert.ToBase64String(Data("box.png")), Content = Convert.ToBase64String(Data("invoice.pdf"))
                     });
                 case "/api/wrap":
-                    var cert = CheckAccess(request);
+                    var cert = CheckAccess(request, path);
                     var signedXmls = new[] { "SignedEInvoices", "HashEInvoices" }.SelectMany(list => request[list]?.Select(e => (string)e["Hash"]) ?? new string[0])
                         .Concat(new[] { (string)request["SignedXmlBase64"] }).Where(x => x != null).ToList();
                     if (signedXmls.Any(x => !CheckXml(x, cert)))
@@ -195,11 +195,16 @@ namespace EInvoiceServer
                 $"<?xml version=\"1.0\" encoding=\"utf-8\"?><HDon><DLHDon Id=\"SigningData\"><TTChung><SHDon>{invoice["EntityId"]}</SHDon></TTChung><NDHDon><NBan><MST>{invoice["TaxNumber"]}</MST></NBan><NMua><Ten>{invoice["Buyer"]}</Ten></NMua><TToan><TgTTTBSo>{invoice["Total"]}</TgTTTBSo></TToan></NDHDon></DLHDon><DSCKS><NBan /><NMua /></DSCKS></HDon>"))
         });
 
-        // SignAccessInfo must be an XML signed with the certificate that the request names in Certification.
-        static X509Certificate2 CheckAccess(JObject request)
+        // SignAccessInfo must be an XML signed with the certificate that the request names in Certification,
+        // for the API called (Api) and the request's access token (Token).
+        static X509Certificate2 CheckAccess(JObject request, string path)
         {
             var cert = new X509Certificate2(Convert.FromBase64String((string)request["Certification"]));
-            if (!CheckXml((string)request["SignAccessInfo"], cert))
+            var access = new XmlDocument();
+            access.LoadXml(Encoding.UTF8.GetString(Convert.FromBase64String((string)request["SignAccessInfo"])));
+            var api = access.SelectSingleNode("//Content/Api")?.InnerText;
+            if (!CheckXml((string)request["SignAccessInfo"], cert) || !Uri.TryCreate(api, UriKind.Absolute, out var uri) || uri.AbsolutePath != path
+                || access.SelectSingleNode("//Content/Token")?.InnerText != ((string)request["Token"] ?? ""))
             {
                 throw new CheckFailed("Chữ ký số trên SignAccessInfo không hợp lệ");
             }

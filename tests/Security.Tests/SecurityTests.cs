@@ -143,13 +143,17 @@ namespace renviNex.Tests
         [Fact]
         public Task Api_answers_IsOnline_with_cors_and_Version() => WithApi(async (client, api) =>
         {
-            var request = new HttpRequestMessage(HttpMethod.Get, api + "IsOnline");
-            request.Headers.Add("Origin", "http://einvoice.test");
-            var response = await client.SendAsync(request);
-            Assert.Equal("*", response.Headers.GetValues("Access-Control-Allow-Origin").Single());
-            var online = JObject.Parse(await response.Content.ReadAsStringAsync());
-            Assert.True((bool)online["status"]);
-            Assert.Equal("success", (string)online["message"]);
+            // The tests' App.config names the service's page as the one origin (CorsOrigins).
+            foreach (var origin in new[] { "http://einvoice.test", "http://other.test" })
+            {
+                var request = new HttpRequestMessage(HttpMethod.Get, api + "IsOnline");
+                request.Headers.Add("Origin", origin);
+                var response = await client.SendAsync(request);
+                Assert.Equal(origin == "http://einvoice.test" ? new[] { origin } : null, response.Headers.TryGetValues("Access-Control-Allow-Origin", out var allowed) ? allowed : null);
+                var online = JObject.Parse(await response.Content.ReadAsStringAsync());
+                Assert.True((bool)online["status"]);
+                Assert.Equal("success", (string)online["message"]);
+            }
 
             var version = JsonConvert.DeserializeObject<string>(await client.GetStringAsync(api + "Version"));
             var program = typeof(SignHost).Assembly;
@@ -249,6 +253,7 @@ namespace renviNex.Tests
             Assert.Equal(new[] { "HD0001", "HD0002", "HD0003", "HD0004", "HD0005" }, signed.Select(i => (string)i["EntityId"]));
             Assert.All(signed, i => Assert.NotNull(SignedXml((string)i["Hash"]).SelectSingleNode("/HDon/DSCKS/NBan/*[local-name()='Signature']")));
 
+            await Assert.ThrowsAnyAsync<Exception>(() => EInvoiceApiHelper.BulkSignXml(Token, Base64(JsonConvert.SerializeObject(info)), "/HDon/DSCKS/NNT"));
             info.Token = "unknown-token";
             Assert.Equal(string.Empty, await EInvoiceApiHelper.BulkSignXml(Token, Base64(JsonConvert.SerializeObject(info)), "/HDon/DSCKS/NBan"));
         }
@@ -290,7 +295,15 @@ namespace renviNex.Tests
             Assert.Contains("/T(SellerSignature)", pdf);
             Assert.Contains("/Rect[380 110 560 190]", pdf);
             Assert.Contains("/Subtype/Image", pdf);
+            Assert.Contains("608648016503040201", pdf, StringComparison.OrdinalIgnoreCase); // the SHA-256 digest's OID in the CMS
             Assert.Equal(string.Empty, SignPdfHelper.Sign(Token, null));
+        }
+
+        [Fact]
+        public void SignInvoiceXml_fails_at_a_sign_node_that_matches_nothing()
+        {
+            var invoice = Encoding.UTF8.GetBytes("<HDon><DLHDon Id=\"_SigningData\"><SHDon>HD0001</SHDon></DLHDon><DSCKS><NBan /></DSCKS></HDon>");
+            Assert.Null(SignInvoiceXml.ExecSignData(invoice, "SigningData", "/HDon/DSCKS/NMua", (System.Security.Cryptography.RSA)Token.PrivateKey, Token));
         }
 
         static string X(string tool, string arguments)
@@ -378,6 +391,33 @@ namespace renviNex.Tests
             }
         }
 
+        // The program's queue address: passes each request on to the service's, but answers 503 to the second,
+        // as a service that is down for a moment in the middle of a batch.
+        static string QueueDownOnce()
+        {
+            var listener = new HttpListener();
+            var url = $"http://127.0.0.1:{FreePort()}/";
+            listener.Prefixes.Add(url);
+            listener.Start();
+            new Thread(() =>
+            {
+                using (var client = new HttpClient())
+                {
+                    for (var count = 1; ; count++)
+                    {
+                        var context = listener.GetContext();
+                        var forward = new HttpRequestMessage(HttpMethod.Post, Service.BaseUrl + "api/queue") { Content = new StreamContent(context.Request.InputStream) };
+                        forward.Headers.TryAddWithoutValidation("Authorization", context.Request.Headers["Authorization"]);
+                        var response = count == 2 ? null : client.SendAsync(forward).Result;
+                        context.Response.StatusCode = (int?)response?.StatusCode ?? 503;
+                        response?.Content.CopyToAsync(context.Response.OutputStream).Wait();
+                        context.Response.Close();
+                    }
+                }
+            }) { IsBackground = true }.Start();
+            return url;
+        }
+
         [Fact]
         public void Start_with_config_and_token_drive_signs_the_service_queue()
         {
@@ -386,9 +426,10 @@ namespace renviNex.Tests
             File.WriteAllText(config, Base64(JsonConvert.SerializeObject(new AccessEInvoiceInfo
             {
                 TaxNumber = TaxNumber, ClientId = Service.ClientId, ClientSecret = Service.ClientSecret, GetAccessTokenAndExpireTimeApi = Service.BaseUrl + "api/token",
-                GetQueuedEInvoiceApi = Service.BaseUrl + "api/queue", SignQueuedEInvoiceApi = Service.BaseUrl + "api/queue/sign"
+                GetQueuedEInvoiceApi = QueueDownOnce(), SignQueuedEInvoiceApi = Service.BaseUrl + "api/queue/sign"
             })));
             var queued = Service.Queue(TaxNumber).Select(i => (string)i["EntityId"]).ToList();
+            var tray = Process.Start(new ProcessStartInfo("trayer", "--edge top --align right --widthtype request") { UseShellExecute = false });
             StartProgram();
             try
             {
@@ -397,15 +438,21 @@ namespace renviNex.Tests
                 Assert.True(WaitFor(() => (dialog = Regex.Match(X("xwininfo", "-root -tree"), "\"Chọn chứng thư số\".*\\+(\\d+)\\+(\\d+)")).Success, 30));
                 X("xdotool", $"mousemove {int.Parse(dialog.Groups[1].Value) + 623} {int.Parse(dialog.Groups[2].Value) + 237} click 1");
 
-                Assert.True(WaitFor(() => !Service.Queue(TaxNumber).Any(), 150));
+                // The first batch is signed, the second fails with the service; the next round, 60 s on, signs it.
+                Assert.True(WaitFor(() => !Service.Queue(TaxNumber).Any(), 200));
                 var signed = Service.Received.Where(r => r["SignedData"] != null).ToList();
                 Assert.Equal(queued, signed.Select(r => (string)r["EntityId"]));
                 Assert.All(signed, r => Assert.NotNull(SignedXml((string)r["SignedData"]).SelectSingleNode("/HDon/DSCKS/NBan/*[local-name()='Signature']")));
+
+                // The tray's menu answers while the queue is signed: "Thoát" ends the program.
+                ChooseTrayItem(2);
+                Assert.True(WaitFor(() => !ProgramProcesses().Any(), 15));
             }
             finally
             {
                 File.Delete(config);
                 StopPrograms();
+                tray.Kill();
             }
         }
 

@@ -5,11 +5,9 @@ using System;
 using System.Diagnostics;
 using System.Reflection;
 using System.Web.Http;
-using System.Web.Http.Cors;
 
 namespace renviNex.EInvoiceSign.Api
 {
-    [EnableCors(origins: "*", headers: "*", methods: "*")]
     public class EInvoiceSignController : ApiController
     {
         [HttpGet]

@@ -97,8 +97,8 @@ namespace renviNex.EInvoiceSign.Helpers
             }
 
             var base64Cert = System.Convert.ToBase64String(cert.Export(X509ContentType.Cert));
-            var requestXml = XmlHelper.BuildXml(accessApiInfo.EntityName, accessApiInfo.Token,
-                accessApiInfo.GetEntitiesApiUrl);
+            var requestXml = XmlHelper.BuildXml(accessApiInfo.EntityName, accessApiInfo.GetEntitiesApiUrl,
+                accessApiInfo.Token);
             var signedRequestXml = SignXmlDataHelper.SignRawXml(cert, requestXml, null);
             var base64Bytes = Encoding.UTF8.GetBytes(signedRequestXml);
             accessApiInfo.SignAccessInfo = System.Convert.ToBase64String(base64Bytes);
@@ -127,7 +127,7 @@ namespace renviNex.EInvoiceSign.Helpers
                 return string.Empty;
             }
 
-            var signedRequestXml2 = XmlHelper.BuildXml(accessApiInfo.EntityName, accessApiInfo.Token, accessApiInfo.WrapEntitiesApiUrl);
+            var signedRequestXml2 = XmlHelper.BuildXml(accessApiInfo.EntityName, accessApiInfo.WrapEntitiesApiUrl, accessApiInfo.Token);
             var signedRequestXml3 = SignXmlDataHelper.SignRawXml(cert, signedRequestXml2, null);
             base64Bytes = Encoding.UTF8.GetBytes(signedRequestXml3);
 

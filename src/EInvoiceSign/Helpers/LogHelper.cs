@@ -16,7 +16,7 @@ namespace renviNex.EInvoiceSign.Helpers
             var logFile = logFolder + "/logs.txt";
             if (append)
             {
-                log = $"{DateTime.Now:dd/MM/yyyy hh:mm}{Environment.NewLine}{log}{Environment.NewLine}";
+                log = $"{DateTime.Now:dd/MM/yyyy HH:mm}{Environment.NewLine}{log}{Environment.NewLine}";
                 File.AppendAllText(logFile, log);
             }
             else

@@ -29,7 +29,7 @@ namespace renviNex.EInvoiceSign.Helpers
 
             int pageNumber = documentPdf.PageNumber;
             string signatureBox = documentPdf.SignatureBox;
-            string hashAlgorithm = "SHA-1";
+            string hashAlgorithm = "SHA-256";
             var documentByte = Convert.FromBase64String(documentPdf.Content);
 
             var pdfDir = AppDomain.CurrentDomain.BaseDirectory + "pdf";

@@ -94,7 +94,7 @@ namespace renviNex.EInvoiceSign.Helpers
             else
             {
                 var signNode = xmlDoc.ImportNode(node, deep: true);
-                xmlDoc.SelectSingleNode(appenNode)?.AppendChild(signNode);
+                xmlDoc.SelectSingleNode(appenNode).AppendChild(signNode);
             }
             return node;
         }

@@ -1,4 +1,5 @@
 using System.IO;
+using System.Security;
 using System.Text;
 using System.Xml;
 using System.Xml.Serialization;
@@ -9,7 +10,7 @@ namespace renviNex.EInvoiceSign.Helpers
     {
         public static string BuildXml(string entity, string api, string token)
         {
-            return $"<?xml version=\"1.0\" encoding=\"utf-8\"?><Invoice><Content Id=\"SigningData\"><EntityName>{entity}</EntityName><Api>{api}</Api><Token>{token}</Token></Content></Invoice>";
+            return $"<?xml version=\"1.0\" encoding=\"utf-8\"?><Invoice><Content Id=\"SigningData\"><EntityName>{SecurityElement.Escape(entity)}</EntityName><Api>{SecurityElement.Escape(api)}</Api><Token>{SecurityElement.Escape(token)}</Token></Content></Invoice>";
         }
 
         public static string SerializeWithoutProlog(object dataToSerialize)

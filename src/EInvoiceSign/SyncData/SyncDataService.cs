@@ -25,7 +25,7 @@ namespace renviNex.EInvoiceSign.SyncData
             var accessApiInfo = GetAccessApiInfo();
             accessApiInfo.GetEntitiesApiUrl = _requestAccessApi.Data.GetEntitiesApiUrl;
             accessApiInfo.WrapEntitiesApiUrl = _requestAccessApi.Data.WrapEntitiesApiUrl;
-            var xmlRawData = XmlHelper.BuildXml(accessApiInfo.EntityName, accessApiInfo.Token, accessApiInfo.GetEntitiesApiUrl);
+            var xmlRawData = XmlHelper.BuildXml(accessApiInfo.EntityName, accessApiInfo.GetEntitiesApiUrl, accessApiInfo.Token);
             var signedXmlData = SignXmlDataHelper.ExecSignRawXml((System.Security.Cryptography.RSACryptoServiceProvider)_cert.PrivateKey, _cert, xmlRawData);
 
             accessApiInfo.SignAccessInfo = XmlHelper.ConvertToBase64String(signedXmlData);
@@ -52,7 +52,7 @@ namespace renviNex.EInvoiceSign.SyncData
 
             var base64PdfSigned = SignPdfHelper.Sign(_cert, pdfInfo);
 
-            var wrapXmlRawData = XmlHelper.BuildXml(accessApiInfo.EntityName, accessApiInfo.Token, accessApiInfo.WrapEntitiesApiUrl);
+            var wrapXmlRawData = XmlHelper.BuildXml(accessApiInfo.EntityName, accessApiInfo.WrapEntitiesApiUrl, accessApiInfo.Token);
             var signedWrapXmlData =  SignXmlDataHelper.ExecSignRawXml((System.Security.Cryptography.RSACryptoServiceProvider)_cert.PrivateKey, _cert, wrapXmlRawData);
 
             return await EInvoiceApiHelper.WrapDocumentPdf(new SignDocumentPdf()
@@ -126,7 +126,7 @@ namespace renviNex.EInvoiceSign.SyncData
 
         public async Task<ResponseModel> SignAndSendInvoices()
         {
-            var accessApiInfo = GetAccessApiInfo();
+            var accessApiInfo = GetAccessApiInfo(false);
           
             var hashEInvoices = await EInvoiceApiHelper.GetEntityData<IList<HashEInvoice>>(
                 new RequestSignEInvoiceModel
@@ -168,7 +168,7 @@ namespace renviNex.EInvoiceSign.SyncData
             }
 
             //ký lại đảm bảo token là chữ mình ký
-            var xmlWrapDataRaw = XmlHelper.BuildXml(accessApiInfo.EntityName, accessApiInfo.Token, _requestAccessApi.Data.WrapEntitiesApiUrl);
+            var xmlWrapDataRaw = XmlHelper.BuildXml(accessApiInfo.EntityName, _requestAccessApi.Data.WrapEntitiesApiUrl, accessApiInfo.Token);
             var xmlWrapDataRawSigned = SignXmlDataHelper.ExecSignRawXml((System.Security.Cryptography.RSACryptoServiceProvider)_cert.PrivateKey, _cert, xmlWrapDataRaw);
             var xmlWrapSignedBase64 = Encoding.UTF8.GetBytes(xmlWrapDataRawSigned);
             var wrapEInvoicesModel = new WrapEInvoicesModel()

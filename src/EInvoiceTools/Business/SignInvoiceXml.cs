@@ -87,7 +87,7 @@ namespace renviNex.EInvoiceTools.Business
 
                 //import nội dung ký vào nó theo đường dẫn đã định từ trước
 
-                doc.SelectSingleNode(signPathNode, nsmgr)?
+                doc.SelectSingleNode(signPathNode, nsmgr)
                     .AppendChild(doc.ImportNode(signedXml.GetXml(), true));
 
                 //loại bỏ xml:version='1.0' bị thằng c#tự viết trên cùng khi mình tạo node xml;

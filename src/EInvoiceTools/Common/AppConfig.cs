@@ -23,6 +23,12 @@ namespace renviNex.EInvoiceTools.Common
         [Config("UrlSchemas", "selrobex:", false)]
         public string UrlSchemas { get; private set; }
 
+        /// <summary>
+        /// Gets the origins (comma-separated) whose web pages may call the local API.
+        /// </summary>
+        [Config("CorsOrigins", "*", false)]
+        public string CorsOrigins { get; private set; }
+
         #endregion
 
         #region Instance
