@@ -2,7 +2,6 @@ using renviNex.EInvoiceSign.Model;
 using renviNex.EInvoiceTools.Business;
 using renviNex.EInvoiceTools.Common;
 using System;
-using System.Diagnostics;
 using System.Reflection;
 using System.Web.Http;
 
@@ -25,11 +24,8 @@ namespace renviNex.EInvoiceSign.Api
         [HttpGet]
         public string Version()
         {
-            var version1 = FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location).FileVersion;
-            var version2 = FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location).FileVersion;
-            var version3 = FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location).ProductVersion;
-            var version4 = Assembly.GetExecutingAssembly().GetName().Version;
-            return $"{version4} - {Assembly.GetExecutingAssembly().Location}";
+            var version = Assembly.GetExecutingAssembly().GetName().Version;
+            return $"{version} - {Assembly.GetExecutingAssembly().Location}";
         }
 
         [HttpPost]
