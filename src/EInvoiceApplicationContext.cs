@@ -34,15 +34,15 @@ namespace renviNex
             };
             _trayIcon.ContextMenuStrip.Items.Add("Khởi động lại", selroBex.restart, Restart);
             _trayIcon.ContextMenuStrip.Items.Add("Thoát", selroBex.logout, Exit);
-            RegisterSignalR();
-            RegisterSignatureByIsinger();
+            RegisterSignHost();
+            RegisterSignatureByIsigner();
         }
         void Exit(object sender, EventArgs e)
         {
             _trayIcon.Visible = false;
             Application.Exit();
         }
-        void RegisterSignalR()
+        void RegisterSignHost()
         {
             _host = new SignHost();
             _host.Start(AppConfig.Instance.Urlhost);
@@ -51,7 +51,7 @@ namespace renviNex
         {
             try
             {
-                StopSignalR();
+                StopSignHost();
                 _trayIcon.Visible = false;
                 Application.Restart();
             }
@@ -60,11 +60,11 @@ namespace renviNex
             }
 
         }
-        void StopSignalR()
+        void StopSignHost()
         {
             _host.Stop();
         }
-        private void RegisterSignatureByIsinger()
+        private void RegisterSignatureByIsigner()
         {
             var setting = GetSettingSignatureByIsigner();
             if (!string.IsNullOrWhiteSpace(setting))
@@ -191,7 +191,7 @@ namespace renviNex
                     }
                     if (queuedEInvoices.Data.Any())
                     {
-                        var redult = EInvoiceApiHelper.SynceQueuedEInvoice(AccessEInvoiceInfo.SignQueuedEInvoiceApi, new SignEInvoiceModel
+                        var result = EInvoiceApiHelper.SynceQueuedEInvoice(AccessEInvoiceInfo.SignQueuedEInvoiceApi, new SignEInvoiceModel
                         {
                             CertBase64 = Cert.Base64,
                             SerialNumber = Cert.Serial,
