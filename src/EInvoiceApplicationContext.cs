@@ -191,7 +191,7 @@ namespace renviNex
                     }
                     if (queuedEInvoices.Data.Any())
                     {
-                        var result = EInvoiceApiHelper.SynceQueuedEInvoice(AccessEInvoiceInfo.SignQueuedEInvoiceApi, new SignEInvoiceModel
+                        var result = EInvoiceApiHelper.SyncQueuedEInvoice(AccessEInvoiceInfo.SignQueuedEInvoiceApi, new SignEInvoiceModel
                         {
                             CertBase64 = Cert.Base64,
                             SerialNumber = Cert.Serial,

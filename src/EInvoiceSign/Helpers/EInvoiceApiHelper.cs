@@ -162,7 +162,7 @@ namespace renviNex.EInvoiceSign.Helpers
             return null;
         }
 
-        public static async Task<bool> SynceQueuedEInvoice(string apiUrl, SignEInvoiceModel model, string accessToken)
+        public static async Task<bool> SyncQueuedEInvoice(string apiUrl, SignEInvoiceModel model, string accessToken)
         {
             var json = JsonConvert.SerializeObject(model);
             var response = await GetRestResponse(apiUrl, json, accessToken).ConfigureAwait(false);
@@ -183,7 +183,7 @@ namespace renviNex.EInvoiceSign.Helpers
 
             if (response.StatusCode == HttpStatusCode.OK)
             {
-                var accessTokenResult = XmlHelper.Deserialize<AccessTokenResult>(XmlHelper.ConvertBase64StrongToXml(response.Content));
+                var accessTokenResult = XmlHelper.Deserialize<AccessTokenResult>(XmlHelper.ConvertBase64StringToXml(response.Content));
                 accessToken.Token = accessTokenResult.AccessToken;
                 accessToken.RefreshToken = accessTokenResult.RefreshToken;
                 accessToken.ExpireDateTime = string.IsNullOrWhiteSpace(accessTokenResult.ExpireDateTime) ? DateTime.UtcNow.AddHours(1.00) : DateTime.Parse(accessTokenResult.ExpireDateTime);

@@ -33,7 +33,7 @@ namespace renviNex.EInvoiceSign.Helpers
             return document.OuterXml;
         }
 
-        public static XmlElement SignXml(X509Certificate2 cert, XmlDocument xmlDoc, string appenNode)
+        public static XmlElement SignXml(X509Certificate2 cert, XmlDocument xmlDoc, string appendNode)
         {
             var signatureMethod = (cert.SignatureAlgorithm.FriendlyName ?? "").ToLower() == "sha1rsa" ? "http://www.w3.org/2000/09/xmldsig#rsa-sha1" : "http://www.w3.org/2001/04/xmldsig-more#rsa-sha256";
             var digestMethod = (cert.SignatureAlgorithm.FriendlyName ?? "").ToLower() == "sha1rsa" ? "http://www.w3.org/2000/09/xmldsig#sha1" : "http://www.w3.org/2001/04/xmlenc#sha256";
@@ -85,7 +85,7 @@ namespace renviNex.EInvoiceSign.Helpers
 
             signedXml.ComputeSignature();
             XmlElement node = signedXml.GetXml();
-            if (string.IsNullOrWhiteSpace(appenNode))
+            if (string.IsNullOrWhiteSpace(appendNode))
             {
                 xmlDoc.DocumentElement?.AppendChild(xmlDoc.ImportNode(node, deep: true));
                 if (xmlDoc.FirstChild is XmlDeclaration)
@@ -94,7 +94,7 @@ namespace renviNex.EInvoiceSign.Helpers
             else
             {
                 var signNode = xmlDoc.ImportNode(node, deep: true);
-                xmlDoc.SelectSingleNode(appenNode).AppendChild(signNode);
+                xmlDoc.SelectSingleNode(appendNode).AppendChild(signNode);
             }
             return node;
         }

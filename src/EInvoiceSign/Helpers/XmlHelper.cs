@@ -70,7 +70,7 @@ namespace renviNex.EInvoiceSign.Helpers
             return System.Convert.ToBase64String(data);
         }
 
-        public static string ConvertBase64StrongToXml(string base64XML)
+        public static string ConvertBase64StringToXml(string base64XML)
         {
             var data = System.Convert.FromBase64String(base64XML);
             return Encoding.UTF8.GetString(data);
