@@ -127,9 +127,9 @@ namespace renviNex.EInvoiceSign.Helpers
                 return string.Empty;
             }
 
-            var signedRequestXml2 = XmlHelper.BuildXml(accessApiInfo.EntityName, accessApiInfo.WrapEntitiesApiUrl, accessApiInfo.Token);
-            var signedRequestXml3 = SignXmlDataHelper.SignRawXml(cert, signedRequestXml2, null);
-            base64Bytes = Encoding.UTF8.GetBytes(signedRequestXml3);
+            var wrapRequestXml = XmlHelper.BuildXml(accessApiInfo.EntityName, accessApiInfo.WrapEntitiesApiUrl, accessApiInfo.Token);
+            var signedWrapRequestXml = SignXmlDataHelper.SignRawXml(cert, wrapRequestXml, null);
+            base64Bytes = Encoding.UTF8.GetBytes(signedWrapRequestXml);
 
             var signEInvoice = new BulkSignEInvoice
             {

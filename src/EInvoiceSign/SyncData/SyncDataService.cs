@@ -268,12 +268,12 @@ namespace renviNex.EInvoiceSign.SyncData
             var xmlRawData = XmlHelper.BuildXml(_requestAccessApi.Data.EntityName, apiUrl, _requestAccessApi.AccessToken);
             var signedXmlData = SignXmlDataHelper.ExecSignRawXml((System.Security.Cryptography.RSACryptoServiceProvider)_cert.PrivateKey, _cert, xmlRawData);
 
-            byte[] base64XmlSigned1 = Encoding.UTF8.GetBytes(signedXmlData);
+            byte[] signedXmlBytes = Encoding.UTF8.GetBytes(signedXmlData);
 
             var entityData = _requestAccessApi.Data;
             return new AccessApiInfo
             {
-                SignAccessInfo = Convert.ToBase64String(base64XmlSigned1),
+                SignAccessInfo = Convert.ToBase64String(signedXmlBytes),
                 Token = _requestAccessApi.AccessToken,
                 Certification = base64Certification,
                 EntityName =entityData.EntityName,

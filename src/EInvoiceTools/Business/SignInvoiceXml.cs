@@ -65,23 +65,23 @@ namespace renviNex.EInvoiceTools.Business
                 signedXml.KeyInfo = myKeyInfo;
 
                 // Add an object to the signature.
-                var x = doc.CreateElement("SignatureProperties", "");
+                var xmlSignatureProperties = doc.CreateElement("SignatureProperties", "");
 
-                var myDataObject = new DataObject { Id = "SigningTimeId", Data = x.SelectNodes(".") };
+                var myDataObject = new DataObject { Id = "SigningTimeId", Data = xmlSignatureProperties.SelectNodes(".") };
                 signedXml.AddObject(myDataObject);
 
                 // Now we reference it
                 var reference2 = new Reference { Uri = "#SigningTimeId" };
                 signedXml.AddReference(reference2);
 
-                var xpE1 = doc.CreateElement("SignatureProperty");
-                xpE1.SetAttribute("Id", "SignatureProperty");
-                xpE1.SetAttribute("Target", "#" + signedXml.Signature.Id);
-                x.AppendChild(xpE1);
+                var xmlSignatureProperty = doc.CreateElement("SignatureProperty");
+                xmlSignatureProperty.SetAttribute("Id", "SignatureProperty");
+                xmlSignatureProperty.SetAttribute("Target", "#" + signedXml.Signature.Id);
+                xmlSignatureProperties.AppendChild(xmlSignatureProperty);
 
-                var xppE1 = doc.CreateElement("SigningTime");
-                xppE1.InnerText = $"{DateTime.Now:s}";
-                xpE1.AppendChild(xppE1);
+                var xmlSigningTime = doc.CreateElement("SigningTime");
+                xmlSigningTime.InnerText = $"{DateTime.Now:s}";
+                xmlSignatureProperty.AppendChild(xmlSigningTime);
 
                 signedXml.ComputeSignature();
 
