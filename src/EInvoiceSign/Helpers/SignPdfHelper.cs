@@ -21,10 +21,10 @@ namespace renviNex.EInvoiceSign.Helpers
 
             Rectangle rect = new Rectangle(0, 0, 0, 0)
             {
-                Left = (float)documentPdf.Left,
-                Right = (float)documentPdf.Right,
-                Top = (float)documentPdf.Top,
-                Bottom = (float)documentPdf.Bottom
+                Left = documentPdf.Left,
+                Right = documentPdf.Right,
+                Top = documentPdf.Top,
+                Bottom = documentPdf.Bottom
             };
 
             int pageNumber = documentPdf.PageNumber;
